@@ -127,7 +127,7 @@ namespace QuabeBex.FirstPerson
         private void OnDestroy()
         {
             ReleaseRig();
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Id);
             FirstPersonCrosshair.Dispose();
             FirstPersonRig.ReportFailure = null;
         }
@@ -576,6 +576,15 @@ namespace QuabeBex.FirstPerson
                 // The rig is released only when its own camera is destroyed.
                 if (rig?.GameCamera == __instance) ReleaseRig();
             }
+        }
+
+        // Listed natural brush gets its contact box once the scene's prefab registry exists. The
+        // rig's cover layers count the box, so a second scene adds no second one.
+        [HarmonyPatch(typeof(ZNetScene), "Awake")]
+        private static class BrushContacts
+        {
+            private static void Postfix(ZNetScene __instance) =>
+                NaturalBrush.AddMissingContacts(__instance, FirstPersonRig.Clearance);
         }
 
         // Let the rig adjust the local player's projectile spawn point and direction

@@ -48,7 +48,7 @@ namespace QuabeBex.FirstPerson
         /// Geometry that the eye and held items must stay out of. Every sweep, cast and overlap for
         /// cover uses this mask.
         /// </summary>
-        private static readonly int Clearance = LayerMask.GetMask(new string[] { "Default", "Default_small", "piece", "piece_nonsolid", "static_solid", "terrain", "vehicle", "tree" });
+        internal static readonly int Clearance = LayerMask.GetMask(new string[] { "Default", "Default_small", "piece", "piece_nonsolid", "static_solid", "terrain", "vehicle", "tree" });
         /// <summary>
         /// Adds the character and hitbox layers, so the crosshair ray stops on creatures as well as
         /// on terrain and buildings.
