@@ -53,7 +53,7 @@ public class Skills : MonoBehaviour
         float level = levels[skill] = (levels.TryGetValue(skill, out var l) ? l : 0f) + 1f;
         var player = GetComponent<Player>();
         player.OnSkillLevelup(skill, level);
-        player.Message(MessageHud.MessageType.TopLeft, $"$msg_skillup {skill}: {level}");
+        player.Message(MessageHud.MessageType.Center, $"$msg_skillup {skill}: {level}");
     }
 }
 
