@@ -55,7 +55,7 @@ namespace FirstPerson.Tests
             ZInput.MouseScroll = 0f; ZInput.MouseDelta = Vector2.zero; ZInput.GamepadActive = false;
             InventoryGui.m_visible = false;
             Player.m_localPlayer = null;
-            Directory.Delete(Folder, true);
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
         }
     }
 }
