@@ -48,8 +48,11 @@ namespace FirstPerson.Tests
             World.Frames(1);
             Player.m_lookDir = Quaternion.Euler(0f, 20f, 0f) * Vector3.forward;
             World.Frames(1);
+            // A post between the eye and the bow's spawn point pulls the spawn back behind it.
+            World.Solid("Post", "piece", new Vector3(0.225f, 1.45f, 0.4f), Vector3.one * 0.06f);
             Run("fire");
-            Vector3 target = Crosshair(CameraTransform.position, Player.m_lookDir);
+            Vector3 eye = CameraTransform.position, target = Crosshair(eye, Player.m_lookDir);
+            Assert.True((Player.m_lastSpawnPoint - eye).magnitude < 0.42f);
             Near((target - Player.m_lastSpawnPoint).normalized, Player.m_lastAimDir, 0.01f);
             Near(Vector3.forward, Player.transform.forward, 0.001f);
             Vector3 from = new(1f, 1f, 1f);
