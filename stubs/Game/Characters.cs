@@ -16,9 +16,9 @@ public class Character : MonoBehaviour
 
     public Vector3 GetLookDir() => m_lookDir;
     public Quaternion GetLookYaw() => Quaternion.Euler(0f, Quaternion.LookRotation(m_lookDir).eulerAngles.y, 0f);
-    public Vector3 GetEyePoint() => m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
-    public Vector3 GetHeadPoint() => m_head ? m_head.position : GetEyePoint();
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up * 0.9f;
+    public Vector3 GetEyePoint() => m_eye.position;
+    public Vector3 GetHeadPoint() => m_head.position;
+    public Vector3 GetCenterPoint() => GetComponent<Collider>().bounds.center;
     public Vector3 GetVelocity() => m_velocity;
     public bool IsDead() => m_dead;
     public bool IsCrouching() => m_crouching;

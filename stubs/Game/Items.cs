@@ -9,7 +9,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, OneHandedWeapon = 3, Bow = 4, Shield = 5, TwoHandedWeapon = 14, Torch = 15 }
+        public enum ItemType { None, Bow = 4, Shield = 5, TwoHandedWeapon = 14, Torch = 15 }
         public SharedData m_shared = new();
         public GameObject m_dropPrefab;
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon;
@@ -27,7 +27,7 @@ public class ItemDrop : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile }
+    public enum AttackType { Horizontal, Projectile = 2 }
     public AttackType m_attackType;
     public bool m_bowDraw, m_requiresReload;
     // Where the shot leaves the character, in its local space.
@@ -44,7 +44,7 @@ public class Attack
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows = 14 }
+    public enum SkillType { None, Bows = 8 }
     readonly Dictionary<SkillType, float> levels = new();
 
     // Raises a skill by a level: the player is told and its level-up handler runs.

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => original switch
         {
             GameObject go => (T)(Object)go.CloneTree(null, false, true),
-            Component c => (T)(Object)c.gameObject.CloneTree(null, false, true).GetComponents<Component>()[Array.IndexOf(c.gameObject.GetComponents<Component>(), c)],
             _ => (T)original.Clone(),
         };
         public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace) =>
@@ -51,7 +50,6 @@ namespace UnityEngine
         bool active = true;
         public int layer { get; set; }
         public Transform transform { get; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -60,7 +58,6 @@ namespace UnityEngine
             components.Add(transform);
             Live.Add(this);
         }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -195,7 +192,7 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime; Time.unscaledTime += deltaTime;
+            Time.unscaledTime += deltaTime;
             var behaviours = Component.Live.OfType<MonoBehaviour>().ToArray();
             foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.Send("Update");
             foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.Send("LateUpdate");
@@ -212,7 +209,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime, unscaledTime, unscaledDeltaTime;
+        public static float deltaTime, unscaledTime, unscaledDeltaTime;
     }
 
     public static class Screen
@@ -290,7 +287,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform ? Vector3.Scale(parentTransform.lossyScale, localScale) : localScale;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
@@ -301,8 +297,5 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 
-    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        CapsLock = 301, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
+    public enum KeyCode { None = 0, C = 99, CapsLock = 301, LeftShift = 304 }
 }

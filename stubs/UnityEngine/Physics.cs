@@ -75,8 +75,6 @@ namespace UnityEngine
             Cast(origin, 0f, direction, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
             Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(origin, 0f, direction, out hit, maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
             Cast(origin, radius, direction, maxDistance, layerMask, q);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) =>

@@ -25,7 +25,6 @@ internal static class FirstPersonCrosshair
             Restore();
             crosshair = hud.m_crosshair;
         }
-        if (!crosshair) return;
         if (!moved) vanillaPosition = crosshair!.transform.position;
         moved = true;
         vanillaVisible = crosshair!.enabled;
