@@ -96,7 +96,7 @@ namespace FirstPerson.Tests
             ZInput.ButtonsHeld.UnionWith(new[] { "JoyAltKeys", "JoyCamZoomOut" });
             World.Frames(1);
             Assert.False(World.FirstPersonOn);
-            Assert.Equal(1.6f, Distance(World.GameCamera));
+            Assert.Equal(1.6f + 0.1f, Distance(World.GameCamera), 4);
             // Entered by the key while zoom-out is still held: the latch keeps the view.
             Run("key CapsLock", "frames 2");
             Assert.True(World.FirstPersonOn);

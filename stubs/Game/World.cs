@@ -12,6 +12,7 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
     public float m_minDistance = 1f, m_maxDistance = 6f, m_zoomSens = 10f, m_fov = 65f;
     public Camera m_skyCamera;
+    const float GamepadZoomStep = 0.1f;
     float m_distance = 4f;
     bool m_freeFly;
     bool m_waterClipping = true;
@@ -30,13 +31,17 @@ public class GameCamera : MonoBehaviour
         UpdateListner();
     }
 
-    // Places the camera behind the player's head at m_distance along the look, raised by any shake.
+    // Places the camera behind the player's head at m_distance (moved by the wheel and gamepad zoom)
+    // along the look, raised by any shake.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateCamera(float dt)
     {
         var player = Player.m_localPlayer;
         if (!player || m_freeFly) return;
-        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens, m_minDistance, m_maxDistance);
+        // Gamepad zoom: with JoyAltKeys held, a held JoyCamZoomIn or JoyCamZoomOut moves a fixed step a frame.
+        float pad = ZInput.IsGamepadActive() && ZInput.GetButton("JoyAltKeys")
+            ? ((ZInput.GetButton("JoyCamZoomOut") ? 1f : 0f) - (ZInput.GetButton("JoyCamZoomIn") ? 1f : 0f)) * GamepadZoomStep : 0f;
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens + pad, m_minDistance, m_maxDistance);
         m_shakeIntensity = Mathf.Max(0f, m_shakeIntensity - dt);
         Vector3 look = player.GetLookDir();
         transform.SetPositionAndRotation(player.GetHeadPoint() - look * m_distance + Vector3.up * (m_shakeIntensity * 0.05f),

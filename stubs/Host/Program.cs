@@ -43,6 +43,8 @@ namespace Host
                 case "wheel": ZInput.MouseScroll = Number(words[1]); world.Frames(1); break;
                 case "mouse": ZInput.MouseDelta = new Vector2(Number(words[1]), Number(words[2])); world.Frames(1); break;
                 case "block": if (on) ZInput.ButtonsHeld.Add("Block"); else ZInput.ButtonsHeld.Remove("Block"); break;
+                case "gamepad": ZInput.GamepadActive = on; break;
+                case "button": if (words.Length < 3 || words[2] != "off") ZInput.ButtonsHeld.Add(words[1]); else ZInput.ButtonsHeld.Remove(words[1]); break;
                 case "menu": InventoryGui.m_visible = on; break;
                 case "bed": world.Attach(on ? world.Bed : null, bed: on); break;
                 case "seat": world.Attach(on ? world.Chair : null); break;
