@@ -39,9 +39,12 @@ public class GameCamera : MonoBehaviour
         var player = Player.m_localPlayer;
         if (!player || m_freeFly) return;
         // Gamepad zoom: with JoyAltKeys held, a held JoyCamZoomIn or JoyCamZoomOut moves a fixed step a frame.
-        float pad = ZInput.IsGamepadActive() && ZInput.GetButton("JoyAltKeys")
-            ? ((ZInput.GetButton("JoyCamZoomOut") ? 1f : 0f) - (ZInput.GetButton("JoyCamZoomIn") ? 1f : 0f)) * GamepadZoomStep : 0f;
-        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens + pad, m_minDistance, m_maxDistance);
+        if (ZInput.IsGamepadActive() && ZInput.GetButton("JoyAltKeys"))
+        {
+            if (ZInput.GetButton("JoyCamZoomOut")) m_distance += GamepadZoomStep;
+            if (ZInput.GetButton("JoyCamZoomIn")) m_distance -= GamepadZoomStep;
+        }
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens, m_minDistance, m_maxDistance);
         m_shakeIntensity = Mathf.Max(0f, m_shakeIntensity - dt);
         Vector3 look = player.GetLookDir();
         transform.SetPositionAndRotation(player.GetHeadPoint() - look * m_distance + Vector3.up * (m_shakeIntensity * 0.05f),
