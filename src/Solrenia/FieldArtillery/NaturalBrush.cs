@@ -3,7 +3,7 @@
  * callers test whether an object is one of those plants. AddMissingContacts looks up each listed
  * name, keeps only prefabs carrying a Destructible or Pickable component, and skips any that
  * already have an enabled collider on the given layers. For the rest it builds one box that covers
- * all of the prefab's mesh renderers. Contains matches objects by prefab name.
+ * all of the prefab's shown mesh renderers. Contains matches objects by prefab name.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -77,7 +77,12 @@ internal static class NaturalBrush
                 continue;
             }
 
-            MeshRenderer[] renderers = prefab.GetComponentsInChildren<MeshRenderer>(true);
+            // Only what shows with the prefab counts: renderers under an inactive child, such as an
+            // alternate visual state, and disabled renderers are left out of the box.
+            Transform[] hidden = prefab.GetComponentsInChildren<Transform>(true)
+                .Where(child => child != prefab.transform && !child.gameObject.activeSelf).ToArray();
+            MeshRenderer[] renderers = prefab.GetComponentsInChildren<MeshRenderer>(true)
+                .Where(renderer => renderer.enabled && !hidden.Any(renderer.transform.IsChildOf)).ToArray();
             if (renderers.Length == 0)
             {
                 continue;
