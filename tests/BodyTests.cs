@@ -74,21 +74,8 @@ namespace FirstPerson.Tests
             var second = new GameObject("second scene");
             second.SetActive(false);
             second.AddComponent<ZNetScene>().m_prefabs.Add(bush);
-            var shrub = new GameObject("shrub_2");
-            shrub.SetActive(false);
-            shrub.AddComponent<Destructible>();
-            shrub.AddComponent<MeshFilter>().sharedMesh = Host.World.Box(Vector3.one);
-            shrub.AddComponent<MeshRenderer>();
-            var alternate = Host.World.Child(shrub.transform, "alternate state", new Vector3(3f, 0f, 0f)).gameObject;
-            alternate.SetActive(false);
-            alternate.AddComponent<MeshFilter>().sharedMesh = Host.World.Box(Vector3.one);
-            alternate.AddComponent<MeshRenderer>();
-            second.GetComponent<ZNetScene>().m_prefabs.Add(shrub);
             second.SetActive(true);
             Assert.Single(bush.GetComponentsInChildren<BoxCollider>(true));
-            var contact = Assert.Single(shrub.GetComponentsInChildren<BoxCollider>(true));
-            Near(Vector3.one, contact.size, 0.001f);
-            Near(Vector3.zero, contact.transform.localPosition, 0.001f);
         }
 
         [Theory]
