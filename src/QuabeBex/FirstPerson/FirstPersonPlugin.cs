@@ -411,18 +411,18 @@ namespace QuabeBex.FirstPerson
                     return true;
                 }
 
-                bool helmrOpen = MenuOpen();
+                bool menuOpen = MenuOpen();
                 var netView = player.GetComponent<ZNetView>();
                 // This is true only when the player's ZDO holds a positive value under this key. A
                 // missing network view or ZDO counts as false.
-                bool helmrCutscene = netView && (netView.GetZDO()?.GetLong("dlc.revive.deadline", 0L) ?? 0L) > 0L;
+                bool downed = netView && (netView.GetZDO()?.GetLong("dlc.revive.deadline", 0L) ?? 0L) > 0L;
                 // Under the server lock, free fly is turned off before the test below, so it can't
                 // knock the view out.
                 if (ServerViewLock.Required) FreeFly(__instance) = false;
 
                 // Preserve vanilla assumptions for dead, corpse, cutscene, and intro states.
                 if (player.IsDead() || player.IsTeleporting() || player.InIntro() ||
-                    ((player.InCutscene() && !player.InBed() && !player.IsSleeping() && !helmrCutscene) ||
+                    ((player.InCutscene() && !player.InBed() && !player.IsSleeping() && !downed) ||
                      FreeFly(__instance)))
                 {
                     zoomOutLatched = false;
@@ -432,7 +432,7 @@ namespace QuabeBex.FirstPerson
 
                 // Control menus are transient workstation views. Preserve the player's
                 // chosen view mode and pan restriction until gameplay input resumes.
-                if (!helmrOpen) UpdateViewPreference(__instance, player);
+                if (!menuOpen) UpdateViewPreference(__instance, player);
                 if (!ViewEnabled)
                 {
                     ReleaseRig();
@@ -458,17 +458,17 @@ namespace QuabeBex.FirstPerson
                     Shake(__instance) = 0f;
                     // An open menu drops aiming and is passed on to the rig; the remembered
                     // view mode itself is left unchanged.
-                    if (helmrOpen) aimHeld = false;
+                    if (menuOpen) aimHeld = false;
                     float normalFov = fieldOfView.Value;
                     // Aiming is checked again because conditions may have changed since
                     // SetControls ran. For example, a field of view of 68 with a fraction of 0.67
                     // gives 45.56 while aiming.
                     bool preciseAim = aimHeld && CanAimZoom(player);
                     // The rig receives whether input is allowed, meaning no menu is open, and the
-                    // ZDO cutscene flag.
+                    // ZDO downed flag.
                     rig.Update(dt, normalFov, preciseAim
                         ? normalFov * aimFovFraction.Value
-                        : normalFov, !helmrOpen, helmrCutscene);
+                        : normalFov, !menuOpen, downed);
                     return false;
                 }
                 catch (Exception exception)
