@@ -48,7 +48,7 @@ namespace QuabeBex.FirstPerson
         /// Geometry that the eye and held items must stay out of. Every sweep, cast and overlap for
         /// cover uses this mask.
         /// </summary>
-        internal static readonly int Clearance = LayerMask.GetMask(new string[] { "Default", "Default_small", "piece", "piece_nonsolid", "static_solid", "terrain", "vehicle", "tree" });
+        internal static readonly int Clearance = LayerMask.GetMask("Default", "Default_small", "piece", "piece_nonsolid", "static_solid", "terrain", "vehicle", "tree");
         /// <summary>
         /// Adds the character and hitbox layers, so the crosshair ray stops on creatures as well as
         /// on terrain and buildings.
@@ -256,8 +256,8 @@ namespace QuabeBex.FirstPerson
             spawn = default;
             if (!overlay.enabled || !equipment) return false;
             // Uses the right-hand visual if there is one, otherwise the left.
-            GameObject hand = RightVisual(equipment) ? RightVisual(equipment) : LeftVisual(equipment);
-            if (!bodyView!.TryGetBoltLaunch(hand, out Vector3 overlayLocal)) return false;
+            GameObject item = RightVisual(equipment) ? RightVisual(equipment) : LeftVisual(equipment);
+            if (!bodyView!.TryGetBoltLaunch(item, out Vector3 overlayLocal)) return false;
             Vector3 view = overlay.worldToCameraMatrix.MultiplyPoint3x4(overlayLocal);
             if (-view.z <= overlay.nearClipPlane) return false;
             Vector4 clip = overlay.projectionMatrix * new Vector4(view.x, view.y, view.z, 1f);
@@ -500,11 +500,11 @@ namespace QuabeBex.FirstPerson
             // Computed even when hands are hidden, so sway strength decays to zero and stays
             // continuous when they reappear.
             Vector3 swayOffset = EquipmentSway(dt, showHands, targetFov < fieldOfView);
-            GameObject? leftTorch = equipment ? LeftVisual(equipment) : null;
-            GameObject? rightTorch = equipment ? RightVisual(equipment) : null;
+            GameObject? leftItem = equipment ? LeftVisual(equipment) : null;
+            GameObject? rightItem = equipment ? RightVisual(equipment) : null;
             bool torchOnLeft = IsTorch(Player.LeftItem);
             bool torchOnRight = IsTorch(Player.RightItem);
-            HideBody(torchOnLeft ? leftTorch : null, torchOnRight ? rightTorch : null);
+            HideBody(torchOnLeft ? leftItem : null, torchOnRight ? rightItem : null);
             if (showHands)
             {
                 // Longer reach once obstructed, so a tuck does not release at the same distance
@@ -518,25 +518,25 @@ namespace QuabeBex.FirstPerson
                 ItemDrop.ItemData? currentWeapon = Player.GetCurrentWeapon();
                 Attack attack = currentWeapon?.m_shared.m_attack;
                 // Projectile-weapon flags: bows with draw, weapons that need a reload, and running
-                // or airborne. handlingRangedRig is true for a reload of this very weapon or, for
+                // or airborne. handling is true for a reload of this very weapon or, for
                 // other projectile weapons, while drawing or in a minor action.
-                bool offenseSwaying = attack != null && attack.m_attackType == Attack.AttackType.Projectile && !Player.IsSwimming() && !Player.InDodge();
-                bool bowSwaying = offenseSwaying && attack.m_bowDraw && currentWeapon.m_shared.m_skillType == Skills.SkillType.Bows;
-                bool reloadSwaying = offenseSwaying && attack.m_requiresReload;
-                bool airborneBow = offenseSwaying && (!Player.IsOnGround() || Player.IsRunning());
-                bool actionSway = Player.InMinorAction();
+                bool projectileWeapon = attack != null && attack.m_attackType == Attack.AttackType.Projectile && !Player.IsSwimming() && !Player.InDodge();
+                bool drawBow = projectileWeapon && attack.m_bowDraw && currentWeapon.m_shared.m_skillType == Skills.SkillType.Bows;
+                bool reloadWeapon = projectileWeapon && attack.m_requiresReload;
+                bool runningOrAirborne = projectileWeapon && (!Player.IsOnGround() || Player.IsRunning());
+                bool minorAction = Player.InMinorAction();
                 Player.GetActionProgress(out _, out _, out Player.MinorActionData reloadAction);
-                bool reloadingRangedRig = reloadSwaying && reloadAction != null
+                bool reloading = reloadWeapon && reloadAction != null
                     && reloadAction.m_type == Player.MinorActionData.ActionType.Reload && ReferenceEquals(reloadAction.m_item, currentWeapon);
-                bool drawingRangedRig = Player.IsDrawingBow();
-                bool handlingRangedRig = reloadSwaying ? reloadingRangedRig : drawingRangedRig || actionSway;
-                bool offenseViewmodel = offenseSwaying && !bowSwaying && (airborneBow || !handlingRangedRig);
+                bool drawing = Player.IsDrawingBow();
+                bool handling = reloadWeapon ? reloading : drawing || minorAction;
+                bool ready = projectileWeapon && !drawBow && (runningOrAirborne || !handling);
                 // Two-handed weapons and action poses keep both wrists in frame.
-                VisibleHands wristsInFrame = (leftTorch ? VisibleHands.Left : 0) | (rightTorch ? VisibleHands.Right : 0);
+                VisibleHands wristsInFrame = (leftItem ? VisibleHands.Left : 0) | (rightItem ? VisibleHands.Right : 0);
                 // Bow-draw weapons count as raised while drawing or attacking; other weapons count
                 // as raised when two-handed.
                 bool raisedWeapon = attack != null && attack.m_bowDraw
-                    ? drawingRangedRig || Player.InAttack()
+                    ? drawing || Player.InAttack()
                     : currentWeapon?.IsTwoHanded() ?? false;
                 // Swimming shows both hands. With no hand visuals an attack shows both, otherwise
                 // a raised weapon does.
@@ -544,25 +544,25 @@ namespace QuabeBex.FirstPerson
                     wristsInFrame = VisibleHands.Both;
                 // Only projectile weapons get an offhand: the left hand when only a left visual
                 // exists, otherwise the right.
-                Transform? offhand = offenseSwaying
-                    ? (leftTorch && !rightTorch ? equipment!.m_leftHand : equipment!.m_rightHand)
+                Transform? offhand = projectileWeapon
+                    ? (leftItem && !rightItem ? equipment!.m_leftHand : equipment!.m_rightHand)
                     : null;
-                bodyView!.Update(equipment!.m_bodyModel, leftTorch, rightTorch, torchOnLeft, torchOnRight, overlay, offhand,
-                    offenseViewmodel, offenseSwaying && !bowSwaying && !Player.InAttack() && (reloadSwaying ? reloadAction == null : !airborneBow),
-                    reloadSwaying, offenseSwaying && !attack.m_bowDraw,
-                    reloadingRangedRig, wristsInFrame);
-                if (bowSwaying && offhand)
+                bodyView!.Update(equipment!.m_bodyModel, leftItem, rightItem, torchOnLeft, torchOnRight, overlay, offhand,
+                    ready, projectileWeapon && !drawBow && !Player.InAttack() && (reloadWeapon ? reloadAction == null : !runningOrAirborne),
+                    reloadWeapon, projectileWeapon && !attack.m_bowDraw,
+                    reloading, wristsInFrame);
+                if (drawBow && offhand)
                     bodyView.FrameBow(overlay, offhand, ref swayOffset);
-                if (Player.InAttack() && !offenseSwaying && !Player.IsSwimming())
+                if (Player.InAttack() && !projectileWeapon && !Player.IsSwimming())
                     bodyView.FrameMelee(overlay, ref swayOffset);
                 // Ramps from 0 to 1 as the view pitches down, with -y going from 0.57 to 0.87
                 // (about 35° to 60° below level). As it rises, the held items drop by up to the
                 // sleeve clearance.
-                float lookUp = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.57f, 0.87f, -lookDirection.normalized.y));
-                if (!bowSwaying && lookUp > 0f)
+                float lookDown = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.57f, 0.87f, -lookDirection.normalized.y));
+                if (!drawBow && lookDown > 0f)
                 {
                     float sleeveClearance = bodyView.SleeveClearance(overlay, swayOffset.x, -swayOffset.z, VisibleHands.Both);
-                    if (sleeveClearance > 0f) swayOffset.y = Mathf.Min(swayOffset.y, -sleeveClearance * lookUp);
+                    if (sleeveClearance > 0f) swayOffset.y = Mathf.Min(swayOffset.y, -sleeveClearance * lookDown);
                 }
                 // The z component is negated because camera space looks down −z. The margin grows
                 // from 0.012 to 0.035 once obstructed.
@@ -585,7 +585,7 @@ namespace QuabeBex.FirstPerson
                     // CoverDropLimit allows. A negative limit counts as zero.
                     swayOffset.y -= Mathf.Min(coverDrop * coverTuck, Mathf.Max(0f, bodyView.CoverDropLimit(overlay, swayOffset)));
                 }
-                bodyView.KeepBoltExitInFrame(overlay, rightTorch ? rightTorch : leftTorch, ref swayOffset);
+                bodyView.KeepBoltExitInFrame(overlay, rightItem ? rightItem : leftItem, ref swayOffset);
                 bodyView.ApplyHandVisibility();
                 // Premultiplying the translation moves everything the overlay draws in camera
                 // space. ResetWorldToCameraMatrix undoes it at the next Update.
@@ -607,8 +607,8 @@ namespace QuabeBex.FirstPerson
         /// </summary>
         private Vector3 EquipmentSway(float dt, bool shown, bool aiming)
         {
-            Vector3 lookVelocity = Player.GetVelocity();
-            float speed = new Vector2(lookVelocity.x, lookVelocity.z).magnitude;
+            Vector3 velocity = Player.GetVelocity();
+            float speed = new Vector2(velocity.x, velocity.z).magnitude;
             // Mounts, water and dodges keep a stable sight picture.
             bool grounded = shown && Player.IsOnGround() && !Player.IsSwimming() && !Player.IsRiding() && !Player.InDodge();
             float locomotion = grounded ? Mathf.InverseLerp(0.35f, 7f, speed) : 0f;
@@ -683,10 +683,10 @@ namespace QuabeBex.FirstPerson
                 // Looking steeply down (-y from 0.52 to 0.96) nudges the eye forward by 0.38 to
                 // 0.44, so the body is not in view. The crouch fraction picks within that range:
                 // standing 1.6 with eye 1.41 gives 0.5 and a nudge of 0.41.
-                float upness = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.52f, 0.96f, -Player.GetLookDir().y));
+                float lookDown = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.52f, 0.96f, -Player.GetLookDir().y));
                 float crouch = Mathf.Clamp01((standingHeight - eyeHeight) / 0.38f);
                 lookOffset += Player.GetLookYaw() * Vector3.forward
-                    * (Mathf.Lerp(0.38f, 0.44f, crouch) * upness);
+                    * (Mathf.Lerp(0.38f, 0.44f, crouch) * lookDown);
             }
             Vector3 target = pivot + Vector3.up * eyeHeight + lookOffset + mountedSightOffset + seatedHeadOffset;
             Vector3 intended = SweepEye(body, target - body, EyeClearance, supportingFurniture);
@@ -699,11 +699,11 @@ namespace QuabeBex.FirstPerson
             // At a 90° vertical field of view and 16:9, this gives halfV 0.028 and a width of
             // 0.0498, so the radius is about 0.064.
             float eyeClearance = new Vector3(halfV * worldCamera.aspect, halfV, FirstPersonNearPlane).magnitude;
-            Vector3 raised = SweepEye(body, target - body, eyeClearance);
+            Vector3 widened = SweepEye(body, target - body, eyeClearance);
             // The wider sweep replaces the first only if it is clear of cover and lands closer to
             // the target.
-            if (!IntersectsCover(raised, eyeClearance) && (raised - target).sqrMagnitude < (intended - target).sqrMagnitude)
-                intended = raised;
+            if (!IntersectsCover(widened, eyeClearance) && (widened - target).sqrMagnitude < (intended - target).sqrMagnitude)
+                intended = widened;
             if ((intended - target).sqrMagnitude < 0.12f * 0.12f) return intended;
 
             // Last try aims 0.11 behind the target along the yaw. It is used only if it is clear
