@@ -206,14 +206,14 @@ internal sealed class EquipmentView
         left.Update(leftItem, leftTorch, properties);
         right.Update(rightItem, rightTorch, properties);
 
-        Mesh body2 = body ? body.sharedMesh : null;
+        Mesh bodyMesh = body ? body.sharedMesh : null;
         // A null body gives a null mesh, which clears the view; an unreadable mesh or mismatched
         // weights leave view null.
-        if (sourceMesh != body2)
+        if (sourceMesh != bodyMesh)
         {
             ClearBody();
-            sourceMesh = body2;
-            if (body2) BuildArmView(body);
+            sourceMesh = bodyMesh;
+            if (bodyMesh) BuildArmView(body);
         }
         // Without a view, DisplayGrip and frameHands keep their previous values.
         if (!view || !body) return;
@@ -232,7 +232,7 @@ internal sealed class EquipmentView
             view.SetBlendShapeWeight(i, body.GetBlendShapeWeight(i));
 
         // A single left item without a right item is treated as held on the left.
-        bool blockBracers = leftItem && !rightItem;
+        bool heldOnLeft = leftItem && !rightItem;
         // For shouldered items the dip rises to 1 over 0.1 seconds of reloading and falls back
         // over 0.14 seconds; other items hold it at 0. At 60 frames per second the rising step is
         // about 0.167 per frame, so the dip reaches 1 in six frames.
@@ -247,16 +247,15 @@ internal sealed class EquipmentView
         // the settle time.
         if (grip && ((ready || reloading) && !haveReadyPose || sampleNow))
         {
-            Vector3 point = camera.WorldToViewportPoint(grip.position);
-            RememberReadyPose(camera, grip, point, shouldered, compactGrip, blockBracers);
+            RememberReadyPose(camera, grip, camera.WorldToViewportPoint(grip.position), shouldered, compactGrip, heldOnLeft);
             sampleAfter = Time.unscaledTime + 0.075f;
             // A forced first sample leaves the settled flag false, so a shouldered item is sampled
             // again once its timer allows.
             haveSettledReadyPose = shouldered && sampleNow;
         }
         bool held = ready && haveReadyPose && grip;
-        bool kicking = reloadDip > 0f && haveReadyPose && grip;
-        bool proxy = held || kicking;
+        bool dipping = reloadDip > 0f && haveReadyPose && grip;
+        bool proxy = held || dipping;
         // Bones and root are swapped only when the choice changes.
         if (proxy != usingProxyBones) { view.bones = proxy ? readyBones : liveBones; view.rootBone = proxy ? readyRoot : liveRoot; usingProxyBones = proxy; }
         Vector3 displayGrip = grip ? parent.InverseTransformPoint(grip.position) : Vector3.zero;
@@ -274,11 +273,11 @@ internal sealed class EquipmentView
             left.UseReadyPose(); right.UseReadyPose(); displayGrip = heldGrip;
 
             // Push the held items forward when they come too close to the camera.
-            float meleeDepth = Mathf.Max(0f, 0.17f - Mathf.Min(left.NearestDepth(), right.NearestDepth()));
-            // meleeDepth is how far the nearest visible part lies inside 0.17 of the camera: a
+            float push = Mathf.Max(0f, 0.17f - Mathf.Min(left.NearestDepth(), right.NearestDepth()));
+            // push is how far the nearest visible part lies inside 0.17 of the camera: a
             // part at 0.12 gives a forward push of 0.05. With no visible parts, NearestDepth is
             // infinite and nothing moves.
-            if (meleeDepth > 0f) displayGrip += OffsetView(Vector3.forward * meleeDepth);
+            if (push > 0f) displayGrip += OffsetView(Vector3.forward * push);
 
             // While reloading, lower the view so the held item stays below the dipping view slope.
             if (shouldered)
@@ -286,27 +285,27 @@ internal sealed class EquipmentView
                 // The fraction eases from 0.30 with no dip to 0.09 at full dip, so viewHalfHeight
                 // goes from -0.4 to -0.82 times the tangent: a line through the camera that drops
                 // more steeply as the reload progresses.
-                float left_dip = Mathf.SmoothStep(0.30f, 0.09f, reloadDip);
-                float viewHalfHeight = (2f * left_dip - 1f) * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+                float fraction = Mathf.SmoothStep(0.30f, 0.09f, reloadDip);
+                float viewHalfHeight = (2f * fraction - 1f) * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
                 // Measures the left item when it is held alone, otherwise the right one; a
                 // positive gap is how far the item pokes above that line, and the whole view moves
                 // down by that amount.
-                float gap = (blockBracers ? left : right).HeightAbove(viewHalfHeight);
+                float gap = (heldOnLeft ? left : right).HeightAbove(viewHalfHeight);
                 if (gap > 0f) displayGrip += OffsetView(Vector3.down * gap);
             }
         }
-        HeldVisual active = blockBracers ? left : right;
+        HeldVisual active = heldOnLeft ? left : right;
         // The chosen bone is the free hand opposite the held item, read from the proxy or live rig
         // to match what the renderer skins. Below, a shouldered item without a settled pose hides
         // both hands; otherwise the free hand is removed only when the active item has an enabled
         // bolt frame clone and the hand lies outside its box.
-        Transform handBone = usingProxyBones ? (blockBracers ? rightHandBone : leftHandBone) : (blockBracers ? liveRightHand : liveLeftHand);
+        Transform handBone = usingProxyBones ? (heldOnLeft ? rightHandBone : leftHandBone) : (heldOnLeft ? liveRightHand : liveLeftHand);
 
         // Shouldered items show no hands until a settled ready pose exists.  Otherwise the free hand is
         // hidden only once its wrist leaves the region around the crossbow's bolt frame.
         if (shouldered && !haveSettledReadyPose) frameHands = VisibleHands.None;
         else if (handBone && active.IsFreeCrossbowHand(handBone.position))
-            frameHands &= ~(blockBracers ? VisibleHands.Right : VisibleHands.Left);
+            frameHands &= ~(heldOnLeft ? VisibleHands.Right : VisibleHands.Left);
         DisplayGrip = grip ? parent.TransformPoint(displayGrip) : Vector3.zero;
     }
 
@@ -358,7 +357,7 @@ internal sealed class EquipmentView
             // Linear blend skinning: each influence moves the vertex by its bind pose and then by
             // the bone's world matrix, scaled by its weight; missing bones and zero weights add
             // nothing.
-            System.Func<int, float, Vector3> Bone = (index, amount) =>
+            Func<int, float, Vector3> Bone = (index, amount) =>
                 amount <= 0f || !bones[index] ? Vector3.zero : bones[index].TransformPoint(armBindPoses[index].MultiplyPoint3x4(vertex)) * amount;
             BoneWeight weight = weights[v];
             Vector3 point = parent.InverseTransformPoint(Bone(weight.boneIndex0, weight.weight0) + Bone(weight.boneIndex1, weight.weight1) +
@@ -431,8 +430,8 @@ internal sealed class EquipmentView
             // keeps that hand inside the viewport.
             if (unsupported)
             {
-                Vector3 shoulderView = camera.WorldToViewportPoint(unsupported.position);
-                if (!shouldered || shoulderView.z < 0.2f || shoulderView.y > 0.74f || shoulderView.x < 0.02f || shoulderView.x > 0.98f)
+                Vector3 handViewport = camera.WorldToViewportPoint(unsupported.position);
+                if (!shouldered || handViewport.z < 0.2f || handViewport.y > 0.74f || handViewport.x < 0.02f || handViewport.x > 0.98f)
                 {
                     string prefix = heldOnLeft ? "Right" : "Left";
                     // Name prefixes are compared case-sensitively, and IsArmBone checks the live
@@ -788,9 +787,9 @@ internal sealed class EquipmentView
                 element.Source.GetPropertyBlock(properties);
                 element.View.SetPropertyBlock(properties);
                 // Skinned clones share the source's bones, so only blend shapes need copying.
-                if (element.Source is SkinnedMeshRenderer source_body && element.View is SkinnedMeshRenderer target)
-                    for (int i = 0; i < source_body.sharedMesh.blendShapeCount; i++)
-                        target.SetBlendShapeWeight(i, source_body.GetBlendShapeWeight(i));
+                if (element.Source is SkinnedMeshRenderer sourceSkin && element.View is SkinnedMeshRenderer target)
+                    for (int i = 0; i < sourceSkin.sharedMesh.blendShapeCount; i++)
+                        target.SetBlendShapeWeight(i, sourceSkin.GetBlendShapeWeight(i));
             }
 
             foreach (var effect in effects)
@@ -913,11 +912,11 @@ internal sealed class EquipmentView
             foreach (var element in elements)
             {
                 if (!element.View.enabled) continue;
-                Transform source = element.View.transform; Vector3 lossy = source.lossyScale;
+                Transform clone = element.View.transform; Vector3 lossy = clone.lossyScale;
                 // The detailed test uses the mesh bounds scaled by the absolute lossy scale and
                 // turned with the clone, giving a tighter oriented box.
                 Vector3 scaled = Vector3.Scale(element.MeshBounds.extents, new Vector3(Mathf.Abs(lossy.x), Mathf.Abs(lossy.y), Mathf.Abs(lossy.z)));
-                if (intersectsCover(source.TransformPoint(element.MeshBounds.center) + viewToWorld, scaled + extra, source.rotation)) return true;
+                if (intersectsCover(clone.TransformPoint(element.MeshBounds.center) + viewToWorld, scaled + extra, clone.rotation)) return true;
             }
             return false;
         }
